@@ -69,6 +69,36 @@ public sealed class AudioReader : ISectorReader, IDisposable
     }
 
     /// <summary>
+    /// Reads <paramref name="count"/> sectors from <paramref name="lba"/> in pieces of at most
+    /// SectorsPerRead; sectors outside <paramref name="minLba"/>..<paramref name="maxLba"/> (where
+    /// the read offset reaches past the disc) and pieces whose read fails stay zeros. Returns the
+    /// worst status of the pieces: a failed read is ReadError, a C2 hit C2Error.
+    /// </summary>
+    public ReadStatus Read(int lba, int count, Span<byte> target, int minLba, int maxLba)
+    {
+        target[..(count * SectorSize)].Clear();
+        var worst = ReadStatus.Clean;
+        var offset = Math.Clamp(minLba - lba, 0, count);
+        while (offset < count && lba + offset <= maxLba)
+        {
+            var pieceLba = lba + offset;
+            var pieceCount = Math.Min(SectorsPerRead, Math.Min(count - offset, maxLba - pieceLba + 1));
+            ReadStatus status;
+            try
+            {
+                status = ReadRaw(pieceLba, pieceCount, target.Slice(offset * SectorSize, pieceCount * SectorSize));
+            }
+            catch (Exception ex) when (ex is ScsiException or Win32Exception)
+            {
+                status = ReadStatus.ReadError;
+            }
+            worst = status > worst ? status : worst;
+            offset += pieceCount;
+        }
+        return worst;
+    }
+
+    /// <summary>
     /// Reads the sectors of the given range that lie within <paramref name="minLba"/> and
     /// <paramref name="maxLba"/> and discards the data, displacing what the drive has cached.
     /// </summary>

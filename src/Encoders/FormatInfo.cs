@@ -49,6 +49,9 @@ public sealed class FormatInfo
     public string DefaultQuality { get; }
     public bool UsesFfmpeg => FfmpegEncoder is not null;
 
+    /// <summary>Translation key of the format's one-line description, e.g. "Fmt_Flac".</summary>
+    public string DescriptionKey => "Fmt_" + Format;
+
     /// <summary>
     /// Falls back from the requested key to DefaultQuality, then to the first preset, so an unknown
     /// MP3 key "v9" yields "v0". Qualities must not be empty, or Qualities[0] throws.

@@ -5,7 +5,7 @@ using DorbeDor.Localization;
 namespace DorbeDor.Ripping;
 
 /// <summary>Progressbericht des Rippings.</summary>
-public readonly record struct TrackProgress(double Fraction, string Phase, double Speed);
+public readonly record struct TrackProgress(double Fraction, string Phase, double Speed = 0);
 
 /// <summary>Bereich mit nicht zuverlässig lesbaren Sektoren.</summary>
 public readonly record struct SuspiciousRange(int FromLba, int ToLba, string Reason);

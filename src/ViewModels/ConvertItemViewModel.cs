@@ -4,7 +4,7 @@ using DorbeDor.Encoders;
 
 // Eine Datei in der Konvertierungsliste. Metadaten vorbelegt aus dem Quell-Tag,
 // vom Nutzer editierbar (fehlt der Titel, wird er aus dem Dateinamen vorbelegt).
-public sealed class ConvertItemViewModel : ObservableObject
+public sealed partial class ConvertItemViewModel : ObservableObject
 {
     private string _title;
     private string _artist;
@@ -16,7 +16,7 @@ public sealed class ConvertItemViewModel : ObservableObject
     private bool _isPlaying;
     private string _status = string.Empty;
 
-    public ConvertItemViewModel(SourceFileInfo source, string baseFolder)
+    public ConvertItemViewModel(SourceFileInfo source, string? baseFolder)
     {
         Source = source;
         BaseFolder = baseFolder;
@@ -28,10 +28,12 @@ public sealed class ConvertItemViewModel : ObservableObject
         _album = source.Album;
         _year = source.Year;
         _genre = source.Genre;
+        albumArtist = source.AlbumArtist;
+        trackNumber = source.TrackNumber;
     }
 
     public SourceFileInfo Source { get; }
-    public string BaseFolder { get; }
+    public string? BaseFolder { get; }
 
     public string FilePath => Source.Path;
     public string FileName => System.IO.Path.GetFileName(Source.Path);

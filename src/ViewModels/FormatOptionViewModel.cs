@@ -3,7 +3,7 @@ namespace DorbeDor.ViewModels;
 using DorbeDor.Encoders;
 
 // Ziel-Format mit Auswahl (einfach oder mehrfach) und ggf. Qualitaetsstufe.
-public sealed class FormatOptionViewModel : ObservableObject
+public sealed partial class FormatOptionViewModel : ObservableObject
 {
     private readonly Action _changed;
     private bool _isSelected;
