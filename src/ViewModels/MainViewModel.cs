@@ -125,7 +125,7 @@ public sealed class MainViewModel : ObservableObject
     private RelayCommand? startConvertCommand;
     public RelayCommand StartConvertCommand => startConvertCommand ??= new RelayCommand(
         StartConvertAsync,
-        () => !IsRipping && ConvertItems.Count > 0
+        () => !IsRipping && ConvertItems.Any(i => i.IsSelected)
               && Formats.Any(f => f.IsSelected) && ffmpeg != null);
 
     /// <summary>
@@ -277,7 +277,7 @@ public sealed class MainViewModel : ObservableObject
         }
 
         StopPlayback();
-        var items = ConvertItems.ToList();
+        var items = ConvertItems.Where(i => i.IsSelected).ToList();
         var scheme = FileNameScheme;
         var splitByFormat = formats.Count > 1 && !FileNameBuilder.ContainsFormat(scheme);
 
