@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using TagLib;
 using Id3v2Tag = TagLib.Id3v2.Tag;
 
@@ -51,6 +52,16 @@ public static class TagWriter
         }
 
         file.Save();
+        if (format is AudioFormat.Wav or AudioFormat.Aiff)
+        {
+            // TagLib appends the ID3 chunk without growing the RIFF/FORM size, which counts all after the first 8 bytes.
+            using var stream = System.IO.File.OpenWrite(path);
+            Span<byte> size = stackalloc byte[4];
+            if (format == AudioFormat.Wav) BinaryPrimitives.WriteUInt32LittleEndian(size, (uint)(stream.Length - 8));
+            else BinaryPrimitives.WriteUInt32BigEndian(size, (uint)(stream.Length - 8));
+            stream.Position = 4;
+            stream.Write(size);
+        }
     }
 
     private static void Apply(Tag tag, TrackTags tags)

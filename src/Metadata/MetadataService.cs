@@ -104,7 +104,7 @@ public static class MetadataService
         string.Concat(credit.EnumerateArray().Select(c => Text(c, "name") + Text(c, "joinphrase")));
 
     private static string Text(JsonElement e, string name) =>
-        e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()! : string.Empty;
+        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()! : string.Empty;
 
     private static string Year(string date) => date.Length >= 4 ? date[..4] : date;
 

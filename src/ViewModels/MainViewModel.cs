@@ -647,9 +647,15 @@ public sealed class MainViewModel : ObservableObject
         get => settings.Settings.FileNameScheme;
         set
         {
-            settings.Settings.FileNameScheme = string.IsNullOrWhiteSpace(value)
+            var scheme = string.IsNullOrWhiteSpace(value)
                 ? "%interpret%\\%album% (%jahr%)\\%nr% - %titel%"
                 : value.Trim();
+            // The box updates as one types: a space at either end changes nothing, so it stays in the box.
+            if (settings.Settings.FileNameScheme == scheme)
+            {
+                return;
+            }
+            settings.Settings.FileNameScheme = scheme;
             settings.Save();
             OnPropertyChanged(nameof(FileNameScheme));
             OnPropertyChanged(nameof(FileNamePreview));

@@ -27,7 +27,7 @@ public sealed class MetadataServiceTests(OnlineFixture online)
         online.Write($"musicbrainz/{id}.json", $$$"""
             {"id":"{{{id}}}","releases":[
              {"id":"rel-1","title":"Album","date":"2001-05-14","country":"DE","artist-credit":{{{Credit("Artist")}}},
-              "release-group":{"id":"rg-1"},"label-info":[{"label":{"name":"Label"}}],
+              "release-group":{"id":"rg-1"},"label-info":[{"catalog-number":"CAT-1","label":null},{"label":{"name":"Label"}}],
               "media":[{{{Medium(1, id, "One|Artist", "Two|Artist", "Three|Artist")}}}]},
              {"id":"rel-2","title":"Album Deluxe","date":"2010","artist-credit":{{{Credit("Artist")}}},"release-group":{"id":"rg-1"},
               "media":[{{{Medium(1, "other-disc", "X|Artist")}}},{{{Medium(2, id, "B1|Artist", "B2|Artist|Guest", "B3|Artist")}}}]}]}
