@@ -283,12 +283,13 @@ public sealed class AudioReader : ISectorReader, IDisposable
                 [0x5A, 0x08, 0x2A, 0, 0, 0, 0, 0x01, 0, 0], data, ScsiDirection.In, TimeoutSeconds: 10);
             var dataLength = (data[6] << 8) | data[7];
             var offset = 8 + dataLength;
-            if (offset + 16 > data.Length || (data[offset] & 0x3F) != 0x2A)
+            if (offset + 20 > data.Length || (data[offset] & 0x3F) != 0x2A)
             {
                 return (0, 0);
             }
-            // Both speeds are big-endian KB/s. The bound keeps offset + 15 inside the buffer.
-            return ((data[offset + 8] << 8) | data[offset + 9], (data[offset + 14] << 8) | data[offset + 15]);
+            // The maximum read (bytes 8–9) and write (bytes 18–19) speeds are big-endian KB/s. The
+            // bound keeps offset + 19 inside the buffer.
+            return ((data[offset + 8] << 8) | data[offset + 9], (data[offset + 18] << 8) | data[offset + 19]);
         }
         catch (Exception ex) when (ex is ScsiException or Win32Exception)
         {

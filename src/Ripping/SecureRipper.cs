@@ -151,7 +151,7 @@ public sealed class SecureRipper
         bool ctdbVerified = false;
         if (secure && suspicious.Count == 0 && firstPassVerifier is not null)
         {
-            reporter.Report(readPhaseFraction, Loc.T(""));
+            reporter.Report(readPhaseFraction, Loc.T("Ph_Verify"));
             ctdbVerified = firstPassVerifier(new ReadOnlyMemory<byte>(buffer, windowOffset, byteCount));
         }
 

@@ -90,6 +90,8 @@ public sealed class VirtualDrive
 
     public int MaxReadKBs { get; init; } = 40 * 176;
 
+    public int MaxWriteKBs { get; init; }
+
     public bool C2Supported { get; init; } = true;
 
     public VirtualDisc? Disc { get; set; }
@@ -149,6 +151,7 @@ public sealed class VirtualDrive
                     page[13] = (byte)(0x01 | (C2Supported ? 0x10 : 0)); // CD-DA commands, C2 pointers
                     BinaryPrimitives.WriteUInt16BigEndian(page.AsSpan(16), (ushort)MaxReadKBs);
                     BinaryPrimitives.WriteUInt16BigEndian(page.AsSpan(22), (ushort)Math.Min(SpeedKBs, MaxReadKBs));
+                    BinaryPrimitives.WriteUInt16BigEndian(page.AsSpan(26), (ushort)MaxWriteKBs);
                     Copy(page, buffer);
                     break;
                 case 0xBB:

@@ -10,10 +10,12 @@ public class DriveTests
     {
         // Two audio tracks, the second with pre-emphasis, then a data track in a second session.
         VirtualDrive.Insert('V', new VirtualDisc(30000, (0, false, false), (9000, false, true), (25000, true, false)),
-            new VirtualDrive { Vendor = "PLEXTOR", Product = "DVDR PX-716A", Revision = "1.11", MaxReadKBs = 48 * 176 });
+            new VirtualDrive { Vendor = "PLEXTOR", Product = "DVDR PX-716A", Revision = "1.11", MaxReadKBs = 48 * 176, MaxWriteKBs = 16 * 176 });
 
         var drive = DriveDetector.Detect().Single(d => d.Letter == 'V');
         Assert.Equal(("PLEXTOR DVDR PX-716A", "1.11", 48), (drive.Model, drive.Revision, drive.MaxSpeed));
+        using (var reader = AudioReader.Open('V', false, 0))
+            Assert.Equal((48 * 176, 16 * 176), reader.QuerySpeeds());
 
         var toc = drive.ReadToc();
         Assert.True(toc.IsEnhancedCd);
