@@ -28,8 +28,8 @@ public sealed partial class ConvertItemViewModel : ObservableObject
         _album = source.Album;
         _year = source.Year;
         _genre = source.Genre;
-        albumArtist = source.AlbumArtist;
-        trackNumber = source.TrackNumber;
+        _albumArtist = source.AlbumArtist;
+        _trackNumber = source.TrackNumber;
     }
 
     public SourceFileInfo Source { get; }

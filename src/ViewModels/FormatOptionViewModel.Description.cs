@@ -1,7 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
-
-using DorbeDor.Encoders;
 using DorbeDor.Localization;
 
 namespace DorbeDor.ViewModels;

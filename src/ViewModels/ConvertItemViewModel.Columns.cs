@@ -1,5 +1,3 @@
-using DorbeDor.Encoders;
-
 namespace DorbeDor.ViewModels;
 
 /// <summary>
@@ -8,27 +6,27 @@ namespace DorbeDor.ViewModels;
 /// </summary>
 public sealed partial class ConvertItemViewModel : ObservableObject
 {
-    private bool isSelected = true;
+    private bool _isSelected = true;
 
     public bool IsSelected
     {
-        get => isSelected;
-        set => SetProperty(ref isSelected, value);
+        get => _isSelected;
+        set => SetProperty(ref _isSelected, value);
     }
 
-    private string albumArtist = string.Empty;
+    private string _albumArtist = string.Empty;
 
     public string AlbumArtist
     {
-        get => albumArtist;
-        set => SetProperty(ref albumArtist, value);
+        get => _albumArtist;
+        set => SetProperty(ref _albumArtist, value);
     }
 
-    private int trackNumber;
+    private int _trackNumber;
 
     public int TrackNumber
     {
-        get => trackNumber;
-        set => SetProperty(ref trackNumber, value);
+        get => _trackNumber;
+        set => SetProperty(ref _trackNumber, value);
     }
 }
