@@ -57,10 +57,10 @@ public partial class HelpWindow : Window
             string markdown = stream == null ? "# ?" : new StreamReader(stream).ReadToEnd();
             // Colours come from the window's theme resources; the fixed brushes apply only when a
             // key is not found.
-            var forecolor = (Brush?)TryFindResource("HeaderTextBrush") ?? Brushes.Black;
-            var forecolor2 = (Brush?)TryFindResource("SubtleTextBrush") ?? Brushes.Gray;
-            var bordercolor = (Brush?)TryFindResource("PanelBorderBrush") ?? Brushes.LightGray;
-            var (document, sections) = MarkdownFlow.Render(markdown, forecolor, forecolor2, bordercolor);
+            var textBrush = (Brush?)TryFindResource("HeaderTextBrush") ?? Brushes.Black;
+            var subtleBrush = (Brush?)TryFindResource("SubtleTextBrush") ?? Brushes.Gray;
+            var lineBrush = (Brush?)TryFindResource("PanelBorderBrush") ?? Brushes.LightGray;
+            var (document, sections) = MarkdownFlow.Render(markdown, textBrush, subtleBrush, lineBrush);
             Viewer.Document = document;
             SectionList.ItemsSource = sections;
         }

@@ -163,7 +163,7 @@ public sealed class AudioReader : ISectorReader, IDisposable
         var stride = sectorWithMetadata;
         var buffer = _buffer.AsSpan(0, count * stride);
         // The drive returns each sector's 2352 audio bytes directly followed by its 294 C2 bytes.
-        _device.Execute(BuildReadCd(lba, count, withC2: true), buffer, ScsiDirection.In, TimeoutSeconds: 60);
+        _device.Execute(BuildReadCd(lba, count, withC2: true), buffer, ScsiDirection.In, timeoutSeconds: 60);
 
         var anyC2 = false;
         for (var i = 0; i < count; i++)
@@ -185,7 +185,7 @@ public sealed class AudioReader : ISectorReader, IDisposable
     private void ReadRawNoC2(int lba, int count, Span<byte> target)
     {
         var buffer = _buffer.AsSpan(0, count * SectorSize);
-        _device.Execute(BuildReadCd(lba, count, withC2: false), buffer, ScsiDirection.In, TimeoutSeconds: 60);
+        _device.Execute(BuildReadCd(lba, count, withC2: false), buffer, ScsiDirection.In, timeoutSeconds: 60);
         buffer.CopyTo(target);
     }
 
@@ -212,7 +212,7 @@ public sealed class AudioReader : ISectorReader, IDisposable
             // MODE SENSE(10) for capabilities page 2Ah with block descriptors disabled. The
             // 256-byte allocation length matches the buffer.
             _device.Execute(
-                [0x5A, 0x08, 0x2A, 0, 0, 0, 0, 0x01, 0, 0], buffer, ScsiDirection.In, TimeoutSeconds: 10);
+                [0x5A, 0x08, 0x2A, 0, 0, 0, 0, 0x01, 0, 0], buffer, ScsiDirection.In, timeoutSeconds: 10);
             // The page follows the 8-byte header and any block descriptors, so with none it starts
             // at byte 8.
             var dataLength = (buffer[6] << 8) | buffer[7];
@@ -238,7 +238,7 @@ public sealed class AudioReader : ISectorReader, IDisposable
         {
             var frame = new byte[SectorSize + C2Size];
             // Only whether the command succeeds matters, so the data is discarded.
-            _device.Execute(BuildReadCd(lba, 1, withC2: true), frame, ScsiDirection.In, TimeoutSeconds: 30);
+            _device.Execute(BuildReadCd(lba, 1, withC2: true), frame, ScsiDirection.In, timeoutSeconds: 30);
             return true;
         }
         catch (Exception ex) when (ex is ScsiException or Win32Exception)
@@ -264,7 +264,7 @@ public sealed class AudioReader : ISectorReader, IDisposable
         {
             _device.Execute(
                 [0xBB, 0x00, (byte)(value >> 8), (byte)value, 0xFF, 0xFF, 0, 0, 0, 0, 0, 0],
-                [], ScsiDirection.None, TimeoutSeconds: 10);
+                [], ScsiDirection.None, timeoutSeconds: 10);
         }
         catch (Exception ex) when (ex is ScsiException or Win32Exception)
         {
@@ -280,7 +280,7 @@ public sealed class AudioReader : ISectorReader, IDisposable
         {
             var data = new byte[256];
             _device.Execute(
-                [0x5A, 0x08, 0x2A, 0, 0, 0, 0, 0x01, 0, 0], data, ScsiDirection.In, TimeoutSeconds: 10);
+                [0x5A, 0x08, 0x2A, 0, 0, 0, 0, 0x01, 0, 0], data, ScsiDirection.In, timeoutSeconds: 10);
             var dataLength = (data[6] << 8) | data[7];
             var offset = 8 + dataLength;
             if (offset + 20 > data.Length || (data[offset] & 0x3F) != 0x2A)

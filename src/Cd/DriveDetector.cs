@@ -18,7 +18,7 @@ public static class DriveDetector
                 using var device = ScsiDevice.Open(letter);
                 // INQUIRY: vendor in bytes 8–15, product in 16–31, revision in 32–35, space padded.
                 var inquiry = new byte[96];
-                device.Execute([0x12, 0, 0, 0, (byte)inquiry.Length, 0], inquiry, ScsiDirection.In, TimeoutSeconds: 10);
+                device.Execute([0x12, 0, 0, 0, (byte)inquiry.Length, 0], inquiry, ScsiDirection.In, timeoutSeconds: 10);
                 model = $"{Text(inquiry, 8, 8)} {Text(inquiry, 16, 16)}".Trim();
                 revision = Text(inquiry, 32, 4);
                 speed = (int)Math.Round(MaxReadSpeed(device) / (double)AudioReader.KilobytesPerSpeedUnit);
@@ -39,7 +39,7 @@ public static class DriveDetector
     private static int MaxReadSpeed(ScsiDevice device)
     {
         var data = new byte[256];
-        device.Execute([0x5A, 0x08, 0x2A, 0, 0, 0, 0, 0x01, 0, 0], data, ScsiDirection.In, TimeoutSeconds: 10);
+        device.Execute([0x5A, 0x08, 0x2A, 0, 0, 0, 0, 0x01, 0, 0], data, ScsiDirection.In, timeoutSeconds: 10);
         var offset = 8 + ((data[6] << 8) | data[7]);
         return offset + 10 > data.Length || (data[offset] & 0x3F) != 0x2A ? 0 : (data[offset + 8] << 8) | data[offset + 9];
     }

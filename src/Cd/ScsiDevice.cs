@@ -48,7 +48,7 @@ public sealed class ScsiDevice : IDisposable
     }
 
     /// <summary>Sends one command; <paramref name="buffer"/> receives (In) or supplies (Out) its data.</summary>
-    public unsafe void Execute(byte[] cdb, Span<byte> buffer, ScsiDirection direction, int TimeoutSeconds)
+    public unsafe void Execute(byte[] cdb, Span<byte> buffer, ScsiDirection direction, int timeoutSeconds)
     {
         fixed (byte* data = buffer)
         {
@@ -63,7 +63,7 @@ public sealed class ScsiDevice : IDisposable
                 _ => NativeMethods.ScsiIoctlDataUnspecified,
             };
             request.Spt.DataTransferLength = (uint)buffer.Length;
-            request.Spt.TimeOutValue = (uint)TimeoutSeconds;
+            request.Spt.TimeOutValue = (uint)timeoutSeconds;
             request.Spt.DataBuffer = (IntPtr)data;
             request.Spt.SenseInfoOffset = (uint)(request.Sense - (byte*)&request);
             cdb.CopyTo(new Span<byte>(request.Spt.Cdb, 16));

@@ -64,7 +64,7 @@ public sealed class FormatInfo
     /// </summary>
     public static FormatInfo Get(AudioFormat format) => All.First(f => f.Format == format);
 
-    internal static QualityOption It(string key, string label, params string[] args) => new(key, label, args);
+    internal static QualityOption Preset(string key, string label, params string[] args) => new(key, label, args);
 
     /// <summary>
     /// ALAC and AAC share ".m4a" and the "ipod" muxer, so only Format and FolderName tell their
@@ -75,25 +75,25 @@ public sealed class FormatInfo
     private static List<FormatInfo> CreateAll() =>
     [
         new FormatInfo(AudioFormat.Wav, "WAV", ".wav", null, null, "WAV",
-            [It("pcm", "Q_Uncompressed")], "pcm"),
+            [Preset("pcm", "Q_Uncompressed")], "pcm"),
         new FormatInfo(AudioFormat.Aiff, "AIFF", ".aiff", null, null, "AIFF",
-            [It("pcm", "Q_Uncompressed")], "pcm"),
+            [Preset("pcm", "Q_Uncompressed")], "pcm"),
         new FormatInfo(AudioFormat.Flac, "FLAC", ".flac", "flac", "flac", "FLAC",
-            Enumerable.Range(0, 9).Select(level => It($"{level}",
+            Enumerable.Range(0, 9).Select(level => Preset($"{level}",
                 level switch { 0 => "Q_LevelFastest", 5 => "Q_LevelDefault", 8 => "Q_LevelSmallest", _ => $"Q_Level{level}" },
                 "-compression_level", $"{level}")).ToList(), "5"),
         new FormatInfo(AudioFormat.Alac, "ALAC (M4A)", ".m4a", "alac", "ipod", "ALAC",
-            [It("lossless", "Q_Lossless")], "lossless"),
+            [Preset("lossless", "Q_Lossless")], "lossless"),
         new FormatInfo(AudioFormat.WavPack, "WavPack", ".wv", "wavpack", "wv", "WavPack",
-            [It("1", "Q_Normal", "-compression_level", "1"), It("3", "Q_High", "-compression_level", "3"), It("6", "Q_VeryHigh", "-compression_level", "6"), It("8", "Q_Max", "-compression_level", "8")], "1"),
+            [Preset("1", "Q_Normal", "-compression_level", "1"), Preset("3", "Q_High", "-compression_level", "3"), Preset("6", "Q_VeryHigh", "-compression_level", "6"), Preset("8", "Q_Max", "-compression_level", "8")], "1"),
         new FormatInfo(AudioFormat.Mp3, "MP3", ".mp3", "libmp3lame", "mp3", "MP3",
-            [It("v0", "VBR V0 (~245 kbit/s)", "-q:a", "0"), It("v2", "VBR V2 (~190 kbit/s)", "-q:a", "2"), It("v4", "VBR V4 (~165 kbit/s)", "-q:a", "4"), It("cbr320", "CBR 320 kbit/s", "-b:a", "320k"), It("cbr256", "CBR 256 kbit/s", "-b:a", "256k"), It("cbr192", "CBR 192 kbit/s", "-b:a", "192k"), It("cbr128", "CBR 128 kbit/s", "-b:a", "128k")], "v0"),
+            [Preset("v0", "VBR V0 (~245 kbit/s)", "-q:a", "0"), Preset("v2", "VBR V2 (~190 kbit/s)", "-q:a", "2"), Preset("v4", "VBR V4 (~165 kbit/s)", "-q:a", "4"), Preset("cbr320", "CBR 320 kbit/s", "-b:a", "320k"), Preset("cbr256", "CBR 256 kbit/s", "-b:a", "256k"), Preset("cbr192", "CBR 192 kbit/s", "-b:a", "192k"), Preset("cbr128", "CBR 128 kbit/s", "-b:a", "128k")], "v0"),
         new FormatInfo(AudioFormat.OggVorbis, "Ogg Vorbis", ".ogg", "libvorbis", "ogg", "Ogg Vorbis",
-            [It("q4", "q4 (~128 kbit/s)", "-q:a", "4"), It("q5", "q5 (~160 kbit/s)", "-q:a", "5"), It("q6", "q6 (~192 kbit/s)", "-q:a", "6"), It("q8", "q8 (~256 kbit/s)", "-q:a", "8"), It("q10", "q10 (~500 kbit/s)", "-q:a", "10")], "q6"),
+            [Preset("q4", "q4 (~128 kbit/s)", "-q:a", "4"), Preset("q5", "q5 (~160 kbit/s)", "-q:a", "5"), Preset("q6", "q6 (~192 kbit/s)", "-q:a", "6"), Preset("q8", "q8 (~256 kbit/s)", "-q:a", "8"), Preset("q10", "q10 (~500 kbit/s)", "-q:a", "10")], "q6"),
         new FormatInfo(AudioFormat.Opus, "Opus", ".opus", "libopus", "opus", "Opus",
-            [It("96", "96 kbit/s", "-b:a", "96k", "-vbr", "on"), It("128", "128 kbit/s", "-b:a", "128k", "-vbr", "on"), It("160", "160 kbit/s", "-b:a", "160k", "-vbr", "on"), It("192", "192 kbit/s", "-b:a", "192k", "-vbr", "on"), It("256", "256 kbit/s", "-b:a", "256k", "-vbr", "on")], "160"),
+            [Preset("96", "96 kbit/s", "-b:a", "96k", "-vbr", "on"), Preset("128", "128 kbit/s", "-b:a", "128k", "-vbr", "on"), Preset("160", "160 kbit/s", "-b:a", "160k", "-vbr", "on"), Preset("192", "192 kbit/s", "-b:a", "192k", "-vbr", "on"), Preset("256", "256 kbit/s", "-b:a", "256k", "-vbr", "on")], "160"),
         new FormatInfo(AudioFormat.Aac, "AAC (M4A)", ".m4a", "aac", "ipod", "AAC",
-            [It("128", "128 kbit/s", "-b:a", "128k"), It("192", "192 kbit/s", "-b:a", "192k"), It("256", "256 kbit/s", "-b:a", "256k"), It("320", "320 kbit/s", "-b:a", "320k")], "256")
+            [Preset("128", "128 kbit/s", "-b:a", "128k"), Preset("192", "192 kbit/s", "-b:a", "192k"), Preset("256", "256 kbit/s", "-b:a", "256k"), Preset("320", "320 kbit/s", "-b:a", "320k")], "256")
     ];
 
     /// <summary>

@@ -1,6 +1,6 @@
 namespace DorbeDor.Ripping;
 
-/// <summary>Per-track update reported by <see cref="DigitalAudioExtractor.RipAsync"/>.</summary>
+/// <summary>Per-track update reported by <see cref="RipJob.Run"/>.</summary>
 /// <param name="TrackNumber">1-based track number.</param>
 /// <param name="Index">Zero-based index in the job track list.</param>
 /// <param name="Count">Total tracks in the job.</param>
@@ -34,7 +34,7 @@ public sealed record RipJobResult(
     public TimeSpan Elapsed { get; init; }
 }
 
-/// <summary>Inputs for <see cref="RipLogBuilder.Build"/>.</summary>
+/// <summary>Log and cover inputs for <see cref="RipJob.Run"/>.</summary>
 public sealed record RipLogInfo(string Artist, string Album, string? DiscId, IReadOnlyList<string> LogPaths, string Formats)
 {
     /// <summary>

@@ -110,12 +110,12 @@ public sealed class SecureRipper
         var reporter = new ProgressReporter(progress, sw);
 
         // Lesefenster in Bytes, um den Laufwerksversatz verschoben.
-        long endInclusive = track.StartLba * (long)SectorSize + _options.OffsetSamples * 4L;
+        long windowStart = track.StartLba * (long)SectorSize + _options.OffsetSamples * 4L;
         int byteCount = checked(track.LengthSectors * SectorSize);
-        int first = (int)FloorDiv(endInclusive, SectorSize);
-        int last = (int)FloorDiv(endInclusive + byteCount - 1, SectorSize);
+        int first = (int)FloorDiv(windowStart, SectorSize);
+        int last = (int)FloorDiv(windowStart + byteCount - 1, SectorSize);
         int sectorCount = last - first + 1;
-        int windowOffset = (int)(endInclusive - (long)first * SectorSize);
+        int windowOffset = (int)(windowStart - (long)first * SectorSize);
 
         var buffer = new byte[checked(sectorCount * SectorSize)];
         int chunkCount = (sectorCount + ChunkSectors - 1) / ChunkSectors;
@@ -167,7 +167,7 @@ public sealed class SecureRipper
             }
 
             // Nur ein Chunk-Puffer; der zweite Durchgang wird direkt mit dem ersten verglichen.
-            var meta = new byte[24 * SectorSize];
+            var secondPassBuffer = new byte[24 * SectorSize];
             uint testAccumulator = 0;
 
             for (int c = 0; c < chunkCount; c++)
@@ -175,7 +175,7 @@ public sealed class SecureRipper
                 cancellationToken.ThrowIfCancellationRequested();
                 var (chunkFirst, chunkSectors, chunkBase) = Chunk(first, sectorCount, c);
                 var data = buffer.AsSpan(chunkBase, chunkSectors * SectorSize);
-                var scratch = meta.AsSpan(0, chunkSectors * SectorSize);
+                var scratch = secondPassBuffer.AsSpan(0, chunkSectors * SectorSize);
 
                 var status = _reader.Read(chunkFirst, chunkSectors, scratch, _minLba, _maxLba);
                 uint hash = Crc32.Compute(scratch);

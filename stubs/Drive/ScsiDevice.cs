@@ -19,7 +19,7 @@ public sealed class ScsiDevice : IDisposable
 
     public static IReadOnlyList<char> OpticalDriveLetters() => VirtualDrive.Letters();
 
-    public void Execute(byte[] cdb, Span<byte> buffer, ScsiDirection direction, int TimeoutSeconds) =>
+    public void Execute(byte[] cdb, Span<byte> buffer, ScsiDirection direction, int timeoutSeconds) =>
         _drive.Execute(cdb, buffer);
 
     public void Dispose()
