@@ -138,7 +138,7 @@ public partial class MainWindow : Window
     private void Settings_Click(object sender, RoutedEventArgs e)
     {
         // Noch nicht uebernommene Eingabe (verzoegertes Binding) zuerst anwenden,
-        // sonst liest der Dialog einen veralteten Codewort-Wert.
+        // sonst liest der Dialog einen veralteten Wert.
         if (Keyboard.FocusedElement is TextBox focused)
         {
             focused.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();

@@ -2,7 +2,7 @@ namespace DorbeDor;
 
 using DorbeDor.ViewModels;
 
-// Einstellungen als eigenes Fenster (Umschalter, Codewort und Speicheroptionen
+// Einstellungen als eigenes Fenster (Umschalter, Namensschema und Speicheroptionen
 // aendern den Zustand sofort).
 public partial class SettingsWindow : Window
 {

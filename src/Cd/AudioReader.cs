@@ -159,8 +159,7 @@ public sealed class AudioReader : ISectorReader, IDisposable
             return ReadStatus.Clean;
         }
 
-        var sectorWithMetadata = SectorSize + C2Size; // audio + C2
-        var stride = sectorWithMetadata;
+        var stride = SectorSize + C2Size; // audio + C2
         var buffer = _buffer.AsSpan(0, count * stride);
         // The drive returns each sector's 2352 audio bytes directly followed by its 294 C2 bytes.
         _device.Execute(BuildReadCd(lba, count, withC2: true), buffer, ScsiDirection.In, timeoutSeconds: 60);

@@ -70,7 +70,7 @@ public static class RipJob
         const uint EsSystemRequired = 0x00000001;
         Interop.NativeMethods.SetThreadExecutionState(EsContinuous | EsSystemRequired);
 
-        Cd.AudioReader? reader = null;
+        AudioReader? reader = null;
         try
         {
             // Opening the reader at the first track spins up the drive.
@@ -82,7 +82,7 @@ public static class RipJob
             // Log header — reports the effective read mode.
             var (maxKBs, _) = reader.QuerySpeeds();
             log.Header(drive, toc, options, reader.C2Supported, reader.UseC2,
-                logInfo.Artist, logInfo.Album, logInfo.DiscId, logInfo.Formats, maxKBs / 176.0);
+                logInfo.Artist, logInfo.Album, logInfo.DiscId, logInfo.Formats, maxKBs / (double)AudioReader.KilobytesPerSpeedUnit);
             WriteCovers(logInfo, log);
             var ripper = new SecureRipper(reader, toc, options);
 

@@ -117,13 +117,13 @@ public sealed class RipLog
 
     private static string FormatLength(int sectors)
     {
-        int seconds = sectors / Cd.Toc.SectorsPerSecond;
-        return $"{seconds / 60}:{seconds % 60:00}.{sectors % Cd.Toc.SectorsPerSecond:00}";
+        int seconds = sectors / Toc.SectorsPerSecond;
+        return $"{seconds / 60}:{seconds % 60:00}.{sectors % Toc.SectorsPerSecond:00}";
     }
 
     private static string FormatPosition(int lba)
     {
-        int seconds = lba / Cd.Toc.SectorsPerSecond;
-        return $"{seconds / 60:00}:{seconds % 60:00}.{lba % Cd.Toc.SectorsPerSecond:00}";
+        int seconds = lba / Toc.SectorsPerSecond;
+        return $"{seconds / 60:00}:{seconds % 60:00}.{lba % Toc.SectorsPerSecond:00}";
     }
 }

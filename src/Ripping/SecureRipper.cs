@@ -75,7 +75,7 @@ public sealed class RippedTrack
 /// </summary>
 public sealed class SecureRipper
 {
-    private const int SectorSize = 2352;
+    private const int SectorSize = AudioReader.SectorSize;
     private const int ChunkSectors = 24;
 
     /// <summary>Unterhalb dieser Länge (80 s) wird vor dem zweiten Durchgang der Laufwerks-Cache geleert.</summary>
@@ -167,7 +167,7 @@ public sealed class SecureRipper
             }
 
             // Nur ein Chunk-Puffer; der zweite Durchgang wird direkt mit dem ersten verglichen.
-            var secondPassBuffer = new byte[24 * SectorSize];
+            var secondPassBuffer = new byte[ChunkSectors * SectorSize];
             uint testAccumulator = 0;
 
             for (int c = 0; c < chunkCount; c++)
@@ -376,7 +376,7 @@ public sealed class SecureRipper
         public long SectorsRead { get; set; }
 
         public double Speed => _stopwatch.Elapsed.TotalSeconds > 0.2
-            ? SectorsRead / _stopwatch.Elapsed.TotalSeconds / 75.0
+            ? SectorsRead / _stopwatch.Elapsed.TotalSeconds / Toc.SectorsPerSecond
             : 0;
 
         public void Report(double fraction, string phase)
